@@ -1,0 +1,31 @@
+#nullable disable
+
+using GALREVAN.ProjectManagement.Models;
+using GALREVAN.SearchService.Business;
+using GALREVAN.Framework.Common;
+using GALREVAN.SearchService.Entities;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace GALREVAN.IntegratedProjectManagement.Business
+{
+    public class PmTaskViewModelSearchDocumentConverter : DefaultSearchDocumentConverter<TaskViewModel>, ISearchDocumentConverter<TaskViewModel>
+    {
+        protected override async Task AddDocumentInfo(SearchDocumentResponseModel doc, TaskViewModel task)
+        {
+            await base.AddDocumentInfo(doc, task);
+            doc.Title = $"{task.Code} {task.Name}";
+            doc.Description = string.IsNullOrWhiteSpace(task.Description) ? string.Empty : Utils.StripHTML(task.Description);
+            doc.AdditionInfo = new List<string>();
+            if (task.LabelsObjs != null && task.LabelsObjs.Any())
+            {
+                doc.AdditionInfo.Add(string.Join(",", task.LabelsObjs.Select(x => $"{x.ObjectId},{x.ObjectCode},{x.ObjectName}")));
+            }
+        }
+
+        public PmTaskViewModelSearchDocumentConverter(ISearchDocumentBuilder<TaskViewModel> searchDocumentBuilder, ISearchObjectGetterService<TaskViewModel> searchObjectGetterService) : base(searchDocumentBuilder, searchObjectGetterService)
+        {
+        }
+    }
+}

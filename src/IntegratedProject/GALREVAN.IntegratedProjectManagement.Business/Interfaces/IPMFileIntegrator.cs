@@ -1,0 +1,16 @@
+using GALREVAN.ProjectManagement.Models;
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Configuration;
+using GALREVAN.Framework.Models;
+using System;
+using System.Threading.Tasks;
+
+namespace GALREVAN.IntegratedProjectManagement.Business
+{
+    public interface IPMFileIntegrator
+    {
+        Task GenerateFoldersForProjects(Guid applicationId);
+        Task GenerateFoldersForTasks(Guid applicationId);
+        Task<Guid?> CreateOrUpdateFolderInFileServiceAsync(Guid applicationId, PMBaseViewModel pmbase, RequestUser actor);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+using System.Threading.Tasks;
+
+namespace GALREVAN.IntegratedProjectManagement.Business
+{
+    public interface IPMIndexer
+    {
+        Task IndexProjects(Guid applicationId);
+        Task IndexTasks(Guid applicationId);
+    }
+}
