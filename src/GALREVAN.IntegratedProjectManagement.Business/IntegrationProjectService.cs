@@ -7,7 +7,6 @@ using GALREVAN.Framework.Constants;
 using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.ElasticSearch.Configs;
 using GALREVAN.Framework.Entities;
-using GALREVAN.Framework.Models.Mapper;
 using GALREVAN.IntegratedProjectManagement.Business.SearchServices;
 using GALREVAN.ProjectManagement.Business;
 using GALREVAN.ProjectManagement.Entities;
@@ -17,9 +16,7 @@ using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
 using System.Linq.Expressions;
 using Microsoft.Extensions.Logging;
-using GALREVAN.Framework.Business.Linq;
 using GALREVAN.Framework.Models;
-using GALREVAN.ProjectManagement.Models.Query;
 
 namespace GALREVAN.IntegratedProjectManagement.Business
 {
@@ -64,7 +61,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
             RequestUser actor)
         {
             var updated = await base.SaveAsync(applicationId, project, actor);
-            await _searchService.IndexAsync(applicationId, updated);
+            await _searchService.IndexAsync(applicationId, updated.ToEntity());
             return updated;
         }
 

@@ -2,18 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Nest;
-using GALREVAN.Business.SearchServices;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Entities;
-using GALREVAN.ProjectManagement.Business.Base;
 using GALREVAN.ProjectManagement.Entities;
 using GALREVAN.ProjectManagement.Entities.Enums;
-using GALREVAN.ProjectManagement.Entities.Works;
 using GALREVAN.ProjectManagement.Models;
-using GALREVAN.SearchService.Business.SearchServices;
 using GALREVAN.SearchService.Entities;
-using GALREVAN.SearchService.Models.QueryModels;
-using Action = GALREVAN.SearchService.Entities.Action;
 
 namespace GALREVAN.IntegratedProjectManagement.Business.SearchServices
 {

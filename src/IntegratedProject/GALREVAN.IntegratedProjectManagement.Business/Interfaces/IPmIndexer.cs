@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 
 namespace GALREVAN.IntegratedProjectManagement.Business
 {
-    public interface IPMIndexer
+    public interface IPmIndexer
     {
         Task IndexProjects(Guid applicationId);
         Task IndexTasks(Guid applicationId);

@@ -7,10 +7,10 @@ using System.Threading.Tasks;
 
 namespace GALREVAN.IntegratedProjectManagement.Business
 {
-    public interface IPMFileIntegrator
+    public interface IPmFileIntegrator
     {
         Task GenerateFoldersForProjects(Guid applicationId);
         Task GenerateFoldersForTasks(Guid applicationId);
-        Task<Guid?> CreateOrUpdateFolderInFileServiceAsync(Guid applicationId, PMBaseViewModel pmbase, RequestUser actor);
+        Task<Guid?> CreateOrUpdateFolderInFileServiceAsync(Guid applicationId, PmBaseViewModel pmbase, RequestUser actor);
     }
 }
