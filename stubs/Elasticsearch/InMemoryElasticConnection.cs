@@ -105,7 +105,7 @@ namespace GALREVAN.Framework.ElasticSearch
                 {
                     [action] = new JsonObject
                     {
-                        ["_index"] = index, ["_id"] = id, ["result"] = result, ["status"] = result == "not_found" ? 404 : 200
+                        ["_index"] = index, ["_type"] = "_doc", ["_id"] = id, ["result"] = result, ["status"] = result == "not_found" ? 404 : 200
                     }
                 });
             }
