@@ -219,14 +219,14 @@ namespace GALREVAN.IntegratedProjectManagement.Business
                     if(target != null) interceptor.CheckAction(target, parentEntity: target.Parent);
                 }
                 
-                mapper.Map(task, target);
-                
                 if (target.TypeId != task.TypeId)
                 {
                     var type = target.IsGroup ? "Group" : "Task";
                     throw new Exception($"Error type change! object type is '{type}', if you want to change the task to group " +
                                         $"or vice versa, you should createa new '{type}' and delete the current '{type}'");
                 }
+                
+                mapper.Map(task, target);
                 
                 comparedEntities.Add(target);
             }
