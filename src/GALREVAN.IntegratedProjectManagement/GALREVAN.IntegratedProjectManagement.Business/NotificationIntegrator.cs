@@ -58,7 +58,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
             RequestUser actor)
         {
             var notification = CreateTaskBaseNotification();
-            notification.Receivers = new List<Guid>();
+            notification.Receivers = updated.AssigneeObj.Select(Guid.Parse).ToList();
             var title = actor.UserName + " đã cập nhật công việc.";
             var message = "";
             if (oldTask != null)
@@ -67,7 +67,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
                 {
                     title = $"{actor.UserName} đã thay đổi trạng thái từ {oldTask.StatusObj} sang {updated.StatusObj}.";
                 }
-                else if (oldTask.AssigneeObj != updated.AssigneeObj)
+                else if (!oldTask.AssigneeObj.SequenceEqual(updated.AssigneeObj))
                 {
                     title = actor.UserName + " đã thay đổi người thực hiện.";
                 }
