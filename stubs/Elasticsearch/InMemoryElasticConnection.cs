@@ -1,5 +1,5 @@
 // Stand-in for an Elasticsearch server (none runs here): a NEST connection that keeps the indices in memory
-// and answers index, bulk, update, delete and search requests by evaluating the query JSON that NEST sends
+// and answers bulk (index, update, delete) and search requests by evaluating the query JSON that NEST sends
 // (bool, term, terms, match, multi_match, range, nested, from/size, sort; a ".keyword" suffix means the exact value).
 using System.Globalization;
 using System.Text;
@@ -46,18 +46,6 @@ namespace GALREVAN.Framework.ElasticSearch
             if (path[^1] == "_search")
             {
                 return Search(Index(path[0]), JsonNode.Parse(body ?? "{}"));
-            }
-            if (path.Length == 3 && path[1] == "_doc")
-            {
-                var result = request.Method == Elasticsearch.Net.HttpMethod.DELETE
-                    ? Index(path[0]).Remove(path[2]) ? "deleted" : "not_found"
-                    : Write(path[0], path[2], "index", JsonNode.Parse(body));
-                return new JsonObject { ["_index"] = path[0], ["_id"] = path[2], ["result"] = result };
-            }
-            if (path.Length == 3 && path[1] == "_update")
-            {
-                var result = Write(path[0], path[2], "update", JsonNode.Parse(body));
-                return new JsonObject { ["_index"] = path[0], ["_id"] = path[2], ["result"] = result };
             }
             return new JsonObject { ["version"] = new JsonObject { ["number"] = "7.17.5" } };
         }
@@ -181,8 +169,6 @@ namespace GALREVAN.Framework.ElasticSearch
                     }));
                 case "nested":
                     return Matches(document, body["query"]);
-                case "match_all":
-                    return true;
                 default:
                     throw new NotSupportedException($"The query '{kind}' is not supported.");
             }

@@ -13,7 +13,6 @@ namespace GALREVAN.FileManagementService.Entities.Enums
 {
     public enum NodeTypeEnum
     {
-        SFILE,
         SFOLDER
     }
 }
@@ -57,7 +56,6 @@ namespace GALREVAN.FileManagementService.Models
     {
         public Guid Id { get; set; }
         public Guid ApplicationId { get; set; }
-        public NodeTypeEnum NodeTypeObj { get; set; }
     }
 }
 
@@ -104,7 +102,7 @@ namespace GALREVAN.FileManagementService.Client
 
         public Task<NodeViewModel> CreateAsync(Guid applicationId, CreateNodeRequestModel model)
         {
-            var node = new NodeViewModel { Id = model.Id ?? Guid.NewGuid(), ApplicationId = applicationId, NodeTypeObj = model.NodeTypeObj };
+            var node = new NodeViewModel { Id = model.Id ?? Guid.NewGuid(), ApplicationId = applicationId };
             return PatchUpdateAsync(applicationId, node.Id, model, _nodes.GetOrAdd(node.Id, node));
         }
 

@@ -9,7 +9,6 @@ namespace GALREVAN.NotificationService.Enums
 {
     public enum NotificationState
     {
-        Inactive,
         Active
     }
 }

@@ -45,11 +45,6 @@ namespace GALREVAN.ProjectManagement.Models
     public class TaskViewModel : PmBaseViewModel
     {
         public Guid? ProjectId { get; set; }
-        public string Type { get; set; }
-        public Guid? TypeId { get; set; }
-        public bool IsGroup { get; set; }
-        public string RootCause { get; set; }
-        public string Solution { get; set; }
     }
 
     public class PmBaseQueryModel : BaseQueryModel

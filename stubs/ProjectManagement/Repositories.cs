@@ -15,6 +15,7 @@ namespace GALREVAN.ProjectManagement.Business
         Task<Pagination<TEntity>> GetAllAsync(Guid applicationId, TQuery query);
         Task SaveAsync(Guid applicationId, TEntity entity);
         Task<TEntity> DeleteAsync(Guid applicationId, Guid id);
+        Task<List<TEntity>> DeleteManyAsync(Guid applicationId, IEnumerable<Guid> ids);
     }
 
     public interface IProjectRepository : IPmBaseRepository<PmProject, ProjectQueryModel>
@@ -80,6 +81,16 @@ namespace GALREVAN.ProjectManagement.Business
                 _items.TryRemove(id, out _);
             }
             return Task.FromResult(entity);
+        }
+
+        public async Task<List<TEntity>> DeleteManyAsync(Guid applicationId, IEnumerable<Guid> ids)
+        {
+            var deleted = new List<TEntity>();
+            foreach (var id in ids)
+            {
+                deleted.Add(await DeleteAsync(applicationId, id));
+            }
+            return deleted.Where(x => x != null).ToList();
         }
 
         private TEntity Find(Guid applicationId, Guid id)

@@ -153,14 +153,8 @@ namespace GALREVAN.ProjectManagement.Business
     public class ProjectService : IProjectService
     {
         private readonly IProjectRepository _projectRepository;
-        protected readonly ITaskService _taskService;
-        protected readonly IProjectTemplateRepository _projectTemplateRepository;
         protected readonly IProjectModelFactory _projectModelFactory;
-        protected readonly IEnumerable<IProjectBeforeSaveInterceptor> _projectBeforeSaveInterceptors;
-        protected readonly IEnumerable<IProjectAfterSavedInterceptor> _projectAfterSavedInterceptors;
-        protected readonly IEnumerable<IProjectAfterDeleteInterceptor> _projectAfterDeleteInterceptors;
         protected readonly IPermissionValidator _permissionValidator;
-        protected readonly ILogger _logger;
 
         public ProjectService(IProjectRepository projectRepository, ITaskService taskService,
             IProjectTemplateRepository projectTemplateRepository, IProjectModelFactory projectModelFactory,
@@ -170,14 +164,8 @@ namespace GALREVAN.ProjectManagement.Business
             IPermissionValidator permissionValidator, ILogger logger)
         {
             _projectRepository = projectRepository;
-            _taskService = taskService;
-            _projectTemplateRepository = projectTemplateRepository;
             _projectModelFactory = projectModelFactory;
-            _projectBeforeSaveInterceptors = projectBeforeSaveInterceptors;
-            _projectAfterSavedInterceptors = projectAfterSavedInterceptors;
-            _projectAfterDeleteInterceptors = projectAfterDeleteInterceptors;
             _permissionValidator = permissionValidator;
-            _logger = logger;
         }
 
         public virtual async Task<ProjectViewModel> SaveAsync(Guid applicationId, PmProject project, RequestUser actor)
@@ -203,14 +191,9 @@ namespace GALREVAN.ProjectManagement.Business
             return _projectRepository.DeleteAsync(applicationId, projectId);
         }
 
-        public virtual async Task<List<PmProject>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds, RequestUser actor)
+        public virtual Task<List<PmProject>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds, RequestUser actor)
         {
-            var deleted = new List<PmProject>();
-            foreach (var id in deleteIds)
-            {
-                deleted.Add(await _projectRepository.DeleteAsync(applicationId, id));
-            }
-            return deleted.Where(x => x != null).ToList();
+            return _projectRepository.DeleteManyAsync(applicationId, deleteIds);
         }
 
         public virtual async Task<Pagination<ProjectViewModel>> GetAllAsync(Guid applicationId, ProjectQueryModel q, RequestUser actor)
@@ -233,16 +216,10 @@ namespace GALREVAN.ProjectManagement.Business
 
     public class TaskService : ITaskService
     {
-        private readonly IProjectRepository _projectRepository;
         private readonly ITaskRepository _taskRepository;
-        protected readonly ITaskRelationRepository _taskRelationRepository;
         protected readonly IEnumerable<ITaskBeforeSaveInterceptor> _taskBeforeSaveInterceptors;
-        protected readonly IEnumerable<ITaskAfterSavedInterceptor> _taskAfterSavedInterceptors;
-        protected readonly IEnumerable<ITaskAfterDeletedInterceptor> _taskAfterDeleteInterceptors;
         protected readonly IPermissionValidator _permissionValidator;
         protected readonly ITaskModelFactory _taskModelFactory;
-        protected readonly ITaskRelationModelFactory _taskRelationModelFactory;
-        protected readonly ILogger _logger;
 
         public TaskService(IProjectRepository projectRepository, ITaskRepository taskRepository,
             ITaskRelationRepository taskRelationRepository,
@@ -252,16 +229,10 @@ namespace GALREVAN.ProjectManagement.Business
             IPermissionValidator permissionValidator, ITaskModelFactory taskModelFactory,
             ITaskRelationModelFactory taskRelationModelFactory, ILogger logger)
         {
-            _projectRepository = projectRepository;
             _taskRepository = taskRepository;
-            _taskRelationRepository = taskRelationRepository;
             _taskBeforeSaveInterceptors = taskBeforeSaveInterceptors;
-            _taskAfterSavedInterceptors = taskAfterSavedInterceptors;
-            _taskAfterDeleteInterceptors = taskAfterDeleteInterceptors;
             _permissionValidator = permissionValidator;
             _taskModelFactory = taskModelFactory;
-            _taskRelationModelFactory = taskRelationModelFactory;
-            _logger = logger;
         }
 
         public virtual async Task<IEnumerable<TaskViewModel>> SaveAsync(Guid applicationId, IEnumerable<PmTask> tasks, RequestUser actor)
@@ -286,12 +257,7 @@ namespace GALREVAN.ProjectManagement.Business
 
         public virtual async Task<IEnumerable<PmTask>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds, RequestUser actor)
         {
-            var deleted = new List<PmTask>();
-            foreach (var id in deleteIds)
-            {
-                deleted.Add(await _taskRepository.DeleteAsync(applicationId, id));
-            }
-            return deleted.Where(x => x != null).ToList();
+            return await _taskRepository.DeleteManyAsync(applicationId, deleteIds);
         }
 
         public virtual async Task<Pagination<TaskViewModel>> GetAllAsync(Guid applicationId, TaskQueryModel q, RequestUser actor)
