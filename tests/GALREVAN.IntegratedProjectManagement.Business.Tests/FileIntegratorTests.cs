@@ -67,22 +67,24 @@ namespace GALREVAN.IntegratedProjectManagement.Business.Tests
         public async Task FoldersAreGeneratedForEveryProjectAndTask()
         {
             var app = _fixture.NewApp();
-            var ids = new List<Guid>();
+            var tasks = new List<PmTask>();
             for (var i = 0; i < 110; i++)
             {
                 var project = new PmProject { Code = $"P{i:D3}" };
-                var task = new PmTask { Code = $"T{i:D3}" };
                 await _fixture.Get<IProjectRepository>().SaveAsync(app, project);
+                var task = new PmTask { Code = $"T{i:D3}", ProjectId = project.Id };
                 await _fixture.Get<ITaskRepository>().SaveAsync(app, task);
-                ids.AddRange(new[] { project.Id, task.Id });
+                tasks.Add(task);
             }
 
             await Integrator.GenerateFoldersForProjects(app);
             await Integrator.GenerateFoldersForTasks(app);
 
-            foreach (var id in ids)
+            foreach (var task in tasks)
             {
-                await FolderAsync(app, id);
+                var projectFolder = await FolderAsync(app, task.ProjectId.Value);
+                var taskFolder = await FolderAsync(app, task.Id);
+                Assert.Equal(("task-map", projectFolder.Id), (taskFolder.Type, taskFolder.ParentId));
             }
         }
 

@@ -199,7 +199,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
 
             foreach (var task in tasks.Content)
             {
-                await this.GenerateFolder(applicationId, task.AutoMap<PmTask, PmBaseViewModel>());
+                await this.GenerateFolder(applicationId, task.AutoMap<PmTask, TaskViewModel>());
             }
 
             _logger.LogInformation($"-- Finish creating folders for project - page {currentPage}.");
@@ -216,7 +216,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
 
                 foreach (var task in tasks.Content)
                 {
-                    await this.GenerateFolder(applicationId, task.AutoMap<PmTask, PmBaseViewModel>());
+                    await this.GenerateFolder(applicationId, task.AutoMap<PmTask, TaskViewModel>());
                 }
 
                 _logger.LogInformation($"-- Finish creating folder for project page {currentPage}.");
