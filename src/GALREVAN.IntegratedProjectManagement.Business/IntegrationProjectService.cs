@@ -83,12 +83,13 @@ namespace GALREVAN.IntegratedProjectManagement.Business
         public override async Task<List<PmProject>> DeleteManyAsync(
             Guid applicationId, Guid[] deleteIds, RequestUser actor)
         {
+            var entities = await base.DeleteManyAsync(applicationId, deleteIds, actor);
             foreach (var projectId in deleteIds)
             {
                 BackgroundJob.Enqueue(() => _searchService.DeleteAsync(applicationId, projectId));
             }
 
-            return await base.DeleteManyAsync(applicationId, deleteIds, actor);
+            return entities;
         }
 
         private ProjectViewModel ConvertFromSearchDoc(SearchDocument searchDocument, RequestUser actor)

@@ -171,6 +171,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business.Tests
             await AssertFinds("B", new ProjectQueryModel { ManagementObj = new() { "u2" } });
             await AssertFinds("C", new ProjectQueryModel { SupervisorObj = new() { "u3" } });
             await AssertFinds("C", new ProjectQueryModel { CoordinatorObj = new() { "u4" } });
+            await AssertFinds("BC", new ProjectQueryModel { ActorUser = Guid.NewGuid(), ActorInfo = new() { "u2", "u4" } });
             await AssertFinds("AD", new ProjectQueryModel { StatusObjs = new() { PmStatusEnum.New } });
             await AssertFinds("BC", new ProjectQueryModel { StatusObjs = new() { PmStatusEnum.InProgress, PmStatusEnum.Done } });
             await AssertFinds("AC", new ProjectQueryModel { PriorityObjs = new() { PmPriorityEnum.High, PmPriorityEnum.Normal } });

@@ -64,17 +64,19 @@ namespace GALREVAN.IntegratedProjectManagement.Business
 
         public override async Task<PmTask> DeleteAsync(Guid applicationId, Guid taskId, RequestUser actor)
         {
+            var entity = await base.DeleteAsync(applicationId, taskId, actor);
             BackgroundJob.Enqueue(() => _searchService.DeleteAsync(applicationId, taskId));
              
-            return await base.DeleteAsync(applicationId, taskId, actor);
+            return entity;
         }
 
         public override async Task<IEnumerable<PmTask>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds,
             RequestUser actor)
         {
+            var entities = await base.DeleteManyAsync(applicationId, deleteIds, actor);
             BackgroundJob.Enqueue(() => _searchService.DeleteManyAsync(applicationId.ToString(), deleteIds.Select(id => id.ToString())));
 
-            return await base.DeleteManyAsync(applicationId, deleteIds, actor);
+            return entities;
         }
 
         private TaskViewModel ConvertFromSearchDoc(SearchDocument searchDocument, RequestUser actor)

@@ -284,25 +284,25 @@ namespace GALREVAN.IntegratedProjectManagement.Business.SearchServices
                                 {
                                     Field = Infer.Field<SearchDocument>(x =>
                                         x.AdditionProperties.Suffix("SupervisorObj").Suffix("keyword")),
-                                    Terms = q.SupervisorObj
+                                    Terms = new[] { info }
                                 },
                                 new TermsQuery
                                 {
                                     Field = Infer.Field<SearchDocument>(x =>
                                         x.AdditionProperties.Suffix("ManagementObj").Suffix("keyword")),
-                                    Terms = q.ManagementObj
+                                    Terms = new[] { info }
                                 },
                                 new TermsQuery
                                 {
                                     Field = Infer.Field<SearchDocument>(x =>
                                         x.AdditionProperties.Suffix("AssigneeObj").Suffix("keyword")),
-                                    Terms = q.AssigneeObj
+                                    Terms = new[] { info }
                                 },
                                 new TermsQuery
                                 {
                                     Field = Infer.Field<SearchDocument>(x =>
                                         x.AdditionProperties.Suffix("CoordinatorObj").Suffix("keyword")),
-                                    Terms = q.CoordinatorObj
+                                    Terms = new[] { info }
                                 }
                             }
                         };
