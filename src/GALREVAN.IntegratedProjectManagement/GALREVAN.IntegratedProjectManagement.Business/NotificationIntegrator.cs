@@ -19,10 +19,10 @@ namespace GALREVAN.IntegratedProjectManagement.Business
     {
         private readonly IConfiguration _configuration;
         private readonly INotificationClient _notificationClient;
-        public NotificationIntegrator(IConfiguration configuration, INotificationClient notificationClien)
+        public NotificationIntegrator(IConfiguration configuration, INotificationClient notificationClient)
         {
             _configuration = configuration;
-            _notificationClient = notificationClien;
+            _notificationClient = notificationClient;
         }
         public async Task SendNotificationAsync(Guid applicationId, IEnumerable<PmBaseEntity> oldTasks,
             IEnumerable<PmBaseEntity> updatedTasks, RequestUser actor)

@@ -48,7 +48,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
         {
             try
             {
-                var settings = GetFileSetings(applicationId);
+                var settings = GetFileSettings(applicationId);
                 if (settings is null)
                 {
                     return null;
@@ -284,10 +284,9 @@ namespace GALREVAN.IntegratedProjectManagement.Business
             }
         }
 
-        private FileManagementServiceSettings GetFileSetings(Guid applicationId)
+        private FileManagementServiceSettings GetFileSettings(Guid applicationId)
         {
-            var settings = this._configuration.GetSetting<FileManagementServiceSettings>(applicationId.ToString());
-            return settings ?? null;
+            return this._configuration.GetSetting<FileManagementServiceSettings>(applicationId.ToString());
         }
 
         private async Task<Guid?> GenerateFolder(Guid applicationId, PmBaseViewModel entity)
