@@ -128,8 +128,8 @@ namespace GALREVAN.IntegratedProjectManagement.Business
 
 
             var pagination =
-                new Pagination<PmProject>(projects.AsQueryable(), result.TotalRecords, (int)result.CurrentPage!,
-                    (int)result.PageSize!);
+                new Pagination<PmProject>(projects.AsQueryable(), result.TotalRecords, result.CurrentPage,
+                    result.PageSize);
 
 
             return await _projectModelFactory.Create(pagination, true, actor);

@@ -141,7 +141,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
             var request = new SearchRequest<SearchDocument>(ElasticUtils.BuildIndexName(settings))
             {
                 Query = filterQuery,
-                Sort =  (IList<ISort>) simpleSorts
+                Sort = simpleSorts
             };
             return await elasticClient.GetPagedAsync(request, query);
         }
@@ -163,7 +163,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
                 var projectIdQuery = new TermsQuery()
                 {
                     Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("ProjectId").Suffix("keyword")), // using keyword due to the field inherit type from index mapping
-                    Terms = (IEnumerable<object>)filterKeyTypeProjectIds
+                    Terms = filterKeyTypeProjectIds
                 };
                 baseQuery &= new BoolQuery()
                 {
@@ -180,7 +180,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
                 var typeQuery = new TermsQuery()
                 {
                     Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("Type").Suffix("keyword")), // using keyword due to the field inherit type from index mapping
-                    Terms = (IEnumerable<object>)filterKeyTypeIds
+                    Terms = filterKeyTypeIds
                 };
                 baseQuery &= typeQuery;
             }

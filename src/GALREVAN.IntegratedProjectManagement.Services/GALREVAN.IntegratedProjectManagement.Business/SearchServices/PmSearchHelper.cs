@@ -22,8 +22,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business.SearchServices
                 PropertyNameCaseInsensitive = true
             };
 
-            var p = System.Text.Json.JsonSerializer.Deserialize<T>(json, options);
-            return p;
+            return System.Text.Json.JsonSerializer.Deserialize<T>(json, options);
         }
 
         public static QueryContainer BuildBaseQueryContainer(
@@ -39,9 +38,8 @@ namespace GALREVAN.IntegratedProjectManagement.Business.SearchServices
                         Value = type.Name
                     };
 
-            if (q.ApplicationId is { } ApplicationId)
+            if (q.ApplicationId is { } appId)
             {
-                var appId = ApplicationId;
                 queryContainer &= new MatchQuery
                 {
                     Name = "app_query",
