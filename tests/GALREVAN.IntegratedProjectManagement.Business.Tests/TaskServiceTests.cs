@@ -67,8 +67,8 @@ namespace GALREVAN.IntegratedProjectManagement.Business.Tests
             var typeId = Guid.NewGuid();
             var task = (await SaveIndexedAsync(app, new PmTask { Code = "P1", Name = "Cũ", TypeId = typeId }))[0];
 
-            var patched = await Service.PatchUpdateAsync(app, new[] { new TaskPatchRequestModel { Id = task.Id, TypeId = typeId, Name = "Mới" } },
-                false, HostFixture.Actor);
+            var patched = await Service.PatchUpdateAsync(app, new[] { new TaskPatchRequestModel { Id = task.Id, TypeId = typeId, Name = "Mới" },
+                new TaskPatchRequestModel { Name = "Không" } }, false, HostFixture.Actor);
 
             Assert.Equal("Mới", Assert.Single(patched).Name);
             Assert.Equal("Mới", (await _fixture.Get<ITaskRepository>().FindAsync(app, task.Id)).Name);

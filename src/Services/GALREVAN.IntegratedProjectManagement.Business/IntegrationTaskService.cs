@@ -198,7 +198,7 @@ namespace GALREVAN.IntegratedProjectManagement.Business
         public override async Task<IEnumerable<TaskViewModel>> PatchUpdateAsync(Guid applicationId, IEnumerable<TaskPatchRequestModel> tasks, bool reorder, RequestUser actor)
         {
             // sync fields
-            var entities = tasks.Where(x => x.Id != Guid.Empty).ToList();
+            var entities = tasks.Where(x => x.Id.HasValue && x.Id != Guid.Empty).ToList();
             var ids = entities.Select(x => x.Id.Value);
             var existedIds = await _taskRepository.ListByIdsAsync(applicationId, ids);
 
